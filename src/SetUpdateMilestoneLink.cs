@@ -1,0 +1,57 @@
+using System.IO;
+using System.Collections.Generic;
+using Lorlenia.Tng.Customizations.Properties;
+using Lorlenia.Tng.Core;
+using Lorlenia.Tng.Messaging;
+using System.Xml;
+
+namespace Lorlenia.Tng.Customizations
+{   
+    /// <summary>
+    /// Adds a sign-off on workplan task behaviour
+    /// </summary>
+    public class SetUpdateMilestoneLink : Lorlenia.Tng.Core.Customization
+    {
+        private const string CONFIG_FILE_NAME = "Config.xml";
+
+        protected override void DoWork()
+        {
+            // Restriction rules are turned off while the behaviours are updated. An exception
+            // thrown by the procedure skips turning them back on.
+            ProcedureResult disabledGovernance = EntityServiceHelper.DisableBusinessRules(this.EntityService, "Restriction");
+
+            IDictionary<string, object> parameters = GetParameters();
+            // Uses the values read from the config as the parameters for
+            // UpdateMilestoneLinkBehaviors.
+            EntityServiceHelper.ExecuteProcedure(this.EntityService, "UpdateMilestoneLinkBehaviors", parameters);
+
+            EntityServiceHelper.EnableBusinessRules(this.EntityService, disabledGovernance);
+        }
+
+        private IDictionary<string, object> GetParameters()
+        {
+            IDictionary<string, object> parameters = new Dictionary<string, object>();
+            XmlReader reader = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
+            while (reader.Read())
+            {
+                if (reader.IsStartElement() && reader.Name != "root")
+                {
+                    string name = reader.Name;
+
+                    // SignOff is the only element read. If it appears twice, Add throws.
+                    switch (name)
+                    {
+                        // defect 201325493: this allows a new link with a different mid to apply the order milestone behaviour
+                        case "SignOff":
+                            // This value is a link name that is joined onto both WorkPlan and
+                            // Step. For example, SignOff "Milestone" gives "WorkPlan.Milestone"
+                            // and "Step.Milestone".
+                            parameters.Add(name, reader.ReadElementString());
+                            break;
+                    }
+                }
+            }
+            return parameters;
+        }
+    }
+}
