@@ -120,7 +120,7 @@ namespace Lorlenia.Tng.Customizations
                 }
                 else
                 {
-                    throw new TngException("SetDefaultMatrixConfiguration could not uniquely identify matrix configuration {0}", Name);
+                    throw new TngException(string.Format("SetDefaultMatrixConfiguration could not uniquely identify matrix configuration {0}", Name));
                 }
             }
             else
