@@ -21,10 +21,8 @@ namespace Lorlenia.Tng.Customizations
 			ProcedureResult result = EntityServiceHelper.DisableBusinessRules(EntityService, "Restriction");
 
 			List<UniqueKey> keepers = new List<UniqueKey>();
-			// Attachment keepers are queried through the Action.EntityProcess path, the same path
-			// used for Action.
 			keepers.AddRange(GetKeepers("Action", "Action.EntityProcess"));
-			keepers.AddRange(GetKeepers("Attachment", "Action.EntityProcess"));
+			keepers.AddRange(GetKeepers("Attachment", "Attachment.EntityProcess"));
 			keepers.AddRange(GetKeepers("Audit", "Audit.Scope"));
 			keepers.AddRange(GetKeepers("EntityAssignment", "EntityAssignment.Processes"));
 			keepers.AddRange(GetKeepers("EntityObjective", "EntityObjective.EntityProcess"));
