@@ -51,7 +51,7 @@ namespace Lorlenia.Tng.Messaging
             return element;
         }
 
-        internal static Criterion FromXml(XElement element)
+        internal static Criterion Parse(XElement element)
         {
             string mid = (string)element.Attribute("Mid");
             LogicalOperator op = (LogicalOperator)Enum.Parse(typeof(LogicalOperator), (string)element.Attribute("Operator") ?? "And", true);
@@ -184,7 +184,7 @@ namespace Lorlenia.Tng.Messaging
 
         private void Load(XElement element)
         {
-            this.criteria.AddRange(element.Elements().Select(Criterion.FromXml));
+            this.criteria.AddRange(element.Elements().Select(Criterion.Parse));
         }
 
         XmlSchema IXmlSerializable.GetSchema()

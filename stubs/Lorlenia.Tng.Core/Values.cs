@@ -138,13 +138,18 @@ namespace Lorlenia.Tng.Messaging
 
     public static class TngSerializer
     {
+        /// <summary>
+        /// The value's XML, in an element named by its XmlRoot attribute.
+        /// </summary>
         public static string ToXml(object value)
         {
+            XmlRootAttribute root = (XmlRootAttribute)Attribute.GetCustomAttribute(value.GetType(), typeof(XmlRootAttribute));
             StringBuilder builder = new StringBuilder();
-            XmlWriterSettings settings = new XmlWriterSettings { OmitXmlDeclaration = true, ConformanceLevel = ConformanceLevel.Fragment };
-            using (XmlWriter writer = XmlWriter.Create(builder, settings))
+            using (XmlWriter writer = XmlWriter.Create(builder, new XmlWriterSettings { OmitXmlDeclaration = true }))
             {
-                new XmlSerializer(value.GetType()).Serialize(writer, value, new XmlSerializerNamespaces(new[] { XmlQualifiedName.Empty }));
+                writer.WriteStartElement(root != null ? root.ElementName : value.GetType().Name);
+                ((IXmlSerializable)value).WriteXml(writer);
+                writer.WriteEndElement();
             }
             return builder.ToString();
         }

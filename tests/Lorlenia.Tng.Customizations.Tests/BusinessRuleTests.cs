@@ -17,11 +17,6 @@ namespace Lorlenia.Tng.Customizations.Tests
             return string.Format("<{0}Parameter Guid=\"{1}\" Name=\"{2}\" Type=\"string\" Value=\"{3}\" {0}=\"{4}\" />", rule, G(guid), name, value, ruleGuid);
         }
 
-        private static XElement ParameterOf(Run run, string rule, string ruleGuid, string name)
-        {
-            return run.Data.Elements(rule + "Parameter").Single(p => (string)p.Attribute(rule) == ruleGuid && (string)p.Attribute("Name") == name);
-        }
-
         [Fact]
         public void EnableRulesSetsEachRulesActiveFlag()
         {
@@ -60,9 +55,9 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.Equal("True", run.Value(residual, "Global"));
             Assert.Equal(allowance, run.Value(residual, "Type"));
             Assert.Equal("EntityRiskAssessment", run.Value(residual, "EntityType"));
-            Assert.Equal("EntityRiskAssessment.ResidualLikelihoodPercent, EntityRiskAssessment.ResidualCost", (string)ParameterOf(run, "Behavior", residual, "triggers").Attribute("Value"));
-            Assert.Equal("EntityRiskAssessment.ResidualAllowance", (string)ParameterOf(run, "Behavior", residual, "allowance").Attribute("Value"));
-            Assert.Equal("RiskAssessment.InherentLikelihood", (string)ParameterOf(run, "Behavior", R("Behavior_SetRiskAssessmentLikelihood_RiskInherent"), "likelihood").Attribute("Value"));
+            Assert.Equal("EntityRiskAssessment.ResidualLikelihoodPercent, EntityRiskAssessment.ResidualCost", run.Parameter("Behavior", residual, "triggers"));
+            Assert.Equal("EntityRiskAssessment.ResidualAllowance", run.Parameter("Behavior", residual, "allowance"));
+            Assert.Equal("RiskAssessment.InherentLikelihood", run.Parameter("Behavior", R("Behavior_SetRiskAssessmentLikelihood_RiskInherent"), "likelihood"));
 
             string validation = R("Validation_CheckNumberIsPercentage_RiskTemplateAssessmentResidualLikelihood");
             Assert.Equal(6, run.Data.Elements("Validation").Count());
@@ -83,7 +78,7 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.Equal("True", (string)behavior.Attribute("Global"));
             Assert.Equal(type, (string)behavior.Attribute("Type"));
             Assert.Equal("Audit.Client", (string)behavior.Attribute("LinkType"));
-            Assert.Equal("Audit.Name", (string)ParameterOf(run, "Behavior", (string)behavior.Attribute("Guid"), "property").Attribute("Value"));
+            Assert.Equal("Audit.Name", run.Parameter("Behavior", (string)behavior.Attribute("Guid"), "property"));
 
             Run twice = Run("SetLinksDefaults", data, "Config.xml", "<root><Link Name=\"Audit.Client\" DefaultField=\"Audit.Name\"/><Link Name=\"Audit.Client\" DefaultField=\"Audit.Code\"/></root>");
             Assert.Equal(1, twice.ExitCode);

@@ -34,6 +34,15 @@ namespace Lorlenia.Tng.Customizations.Tests
             return (string)record.Attribute(name) ?? (string)record.Element(name);
         }
 
+        /// <summary>
+        /// The value of the parameter of that name of a rule or job (rule "Behavior" etc.).
+        /// </summary>
+        public string Parameter(string rule, string ruleGuid, string name)
+        {
+            XElement parameter = this.Data.Elements(rule + "Parameter").Single(p => (string)p.Attribute(rule) == ruleGuid && (string)p.Attribute("Name") == name);
+            return this.Value((string)parameter.Attribute("Guid"), "Value");
+        }
+
         public string Setting(string name)
         {
             return (string)this.Data.Elements("SystemSetting").Single(e => (string)e.Attribute("Name") == name).Attribute("Value");
