@@ -1,4 +1,7 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Resources;
@@ -73,6 +76,21 @@ namespace Lorlenia.Tng.Customizations.Tests
         public static string R(string name)
         {
             return Resources.GetString(name);
+        }
+
+        /// <summary>
+        /// The names of the resources that start with the prefix.
+        /// </summary>
+        public static IEnumerable<string> Names(string prefix)
+        {
+            return Resources.GetResourceSet(CultureInfo.InvariantCulture, true, true).Cast<DictionaryEntry>()
+                .Select(entry => (string)entry.Key).Where(name => name.StartsWith(prefix)).OrderBy(name => name);
+        }
+
+        public static string UIDefinition(string guid, string name, string type, string xml)
+        {
+            return new XElement("UIDefinition", new XAttribute("Guid", guid), new XAttribute("Name", name), new XAttribute("Type", type),
+                new XElement("Xml", xml), new XElement("Xml_Default", xml)).ToString();
         }
 
         public static string Setting(string guid, string name, string value)
