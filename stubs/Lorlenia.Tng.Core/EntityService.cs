@@ -45,6 +45,7 @@ namespace Lorlenia.Tng.Core
 
         public EntityModel CreateEntity(Guid guid, string mid)
         {
+            TypeStore.GetEntityType(mid);
             EntityModel model = new EntityModel(this, new UniqueKey(guid, mid), null);
             model.Uid.ChangeCue = UidChangeCue.Create;
             this.models.Add(model);
@@ -56,6 +57,11 @@ namespace Lorlenia.Tng.Core
         /// </summary>
         public EntityModel GetEntity(UniqueKey uid)
         {
+            if (uid == null)
+            {
+                throw new TngException("An entity was asked for without a key");
+            }
+
             EntityModel model = this.models.FirstOrDefault(m => m.Uid.Equals(uid));
             if (model == null)
             {
@@ -140,7 +146,7 @@ namespace Lorlenia.Tng.Core
         {
             this.Map = map;
             this.record = record;
-            this.Uid = uid == null ? null : new UniqueKey(uid.Guid, uid.Mid);
+            this.Uid = new UniqueKey(uid.Guid, uid.Mid);
             this.Errors = new ErrorList();
             this.Properties = new ModelIndexer<ElementModel>(name => new ElementModel(this, this.Resolve<PropertyType>(name)));
             this.Links = new ModelIndexer<LinkModel>(name => new LinkModel(this, this.Resolve<LinkType>(name)));
@@ -150,7 +156,7 @@ namespace Lorlenia.Tng.Core
 
         public IEntityMap Map { get; private set; }
 
-        public string Mid { get { return this.Uid == null ? null : this.Uid.Mid; } }
+        public string Mid { get { return this.Uid.Mid; } }
 
         public bool IsOk { get { return this.Errors.Count == 0; } }
 

@@ -107,8 +107,6 @@ namespace Lorlenia.Tng.Core
 
         public List<string> Log { get; } = new List<string>();
 
-        public IEnumerable<Record> All { get { return this.records; } }
-
         public static EntityStore Load(string path)
         {
             EntityStore store = new EntityStore { FilePath = Path.GetFullPath(path) };

@@ -179,11 +179,6 @@ namespace Lorlenia.Tng.Messaging
             }
         }
 
-        internal static IEnumerable<LinkType> GetLinkTypes(EntityType entity)
-        {
-            return entity.LinkList;
-        }
-
         public static string Join(string mid, string name)
         {
             return mid + "." + name;

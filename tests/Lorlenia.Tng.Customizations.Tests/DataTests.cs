@@ -17,11 +17,6 @@ namespace Lorlenia.Tng.Customizations.Tests
             return string.Format("bb000000-0000-4000-8000-{0:D12}", n);
         }
 
-        private static string Rec(string mid, int guid, string attributes)
-        {
-            return string.Format("<{0} Guid=\"{1}\" {2} />", mid, G(guid), attributes);
-        }
-
         private const string ActiveRules = "<Restriction Guid=\"bb000000-0000-4000-8000-0000000000a1\" Active=\"true\" /><Validation Guid=\"bb000000-0000-4000-8000-0000000000a2\" Active=\"true\" />";
 
         private static void AssertRulesActive(Run run)
@@ -33,8 +28,8 @@ namespace Lorlenia.Tng.Customizations.Tests
         [Fact]
         public void DeletePeopleDeletesTheNamedPeopleAndTheirLogins()
         {
-            string data = ActiveRules + Rec("Person", 1, "Name=\"Jane Smith\"") + Rec("Login", 2, "Person=\"" + G(1) + "\"") + Rec("Login", 3, "Person=\"" + G(1) + "\"") +
-                Rec("Person", 4, "Name=\"John Doe\"") + Rec("Login", 5, "Person=\"" + G(4) + "\"");
+            string data = ActiveRules + Rec("Person", G(1), "Name=\"Jane Smith\"") + Rec("Login", G(2), "Person=\"" + G(1) + "\"") + Rec("Login", G(3), "Person=\"" + G(1) + "\"") +
+                Rec("Person", G(4), "Name=\"John Doe\"") + Rec("Login", G(5), "Person=\"" + G(4) + "\"");
 
             Run run = Run("DeletePeople", data, "Config.xml", "<root>\n<Person Name=\"Jane Smith\"/>\n<Person Name=\"Nobody\"/>\n</root>");
 
@@ -50,8 +45,8 @@ namespace Lorlenia.Tng.Customizations.Tests
         [Fact]
         public void DeleteAuditsDeletesTheSelectedAuditsAndTheirFindings()
         {
-            string data = ActiveRules + Rec("Audit", 1, "Name=\"Q1\"") + Rec("Audit", 2, "Name=\"Q2\"") + Rec("Audit", 3, "Name=\"Q3\"") +
-                Rec("Finding", 4, "ParentAudit=\"" + G(1) + "\"") + Rec("Finding", 5, "ParentAudit=\"" + G(3) + "\"");
+            string data = ActiveRules + Rec("Audit", G(1), "Name=\"Q1\"") + Rec("Audit", G(2), "Name=\"Q2\"") + Rec("Audit", G(3), "Name=\"Q3\"") +
+                Rec("Finding", G(4), "ParentAudit=\"" + G(1) + "\"") + Rec("Finding", G(5), "ParentAudit=\"" + G(3) + "\"");
             string config = "<root>\n<Criteria><Comparison Mid=\"Audit.Name\">Q1</Comparison><Comparison Mid=\"Audit.Name\" Operator=\"Or\">Q2</Comparison></Criteria>\n</root>";
 
             Run run = Run("DeleteAudits", data, "Config.xml", config);
@@ -68,8 +63,8 @@ namespace Lorlenia.Tng.Customizations.Tests
         [Fact]
         public void DeleteEntityProcessesDeletesOnlyInactiveUnlinkedProcesses()
         {
-            string data = Rec("EntityProcess", 1, "Active=\"false\"") + Rec("EntityProcess", 2, "Active=\"false\"") + Rec("EntityProcess", 3, "Active=\"false\"") +
-                Rec("EntityProcess", 4, "Active=\"true\"") + Rec("Attachment", 5, "EntityProcess=\"" + G(2) + "\"") + Rec("Audit", 6, "Scope=\"" + G(3) + "\"");
+            string data = Rec("EntityProcess", G(1), "Active=\"false\"") + Rec("EntityProcess", G(2), "Active=\"false\"") + Rec("EntityProcess", G(3), "Active=\"false\"") +
+                Rec("EntityProcess", G(4), "Active=\"true\"") + Rec("Attachment", G(5), "EntityProcess=\"" + G(2) + "\"") + Rec("Audit", G(6), "Scope=\"" + G(3) + "\"");
 
             Run run = Run("DeleteEntityProcesses", data);
 
@@ -83,7 +78,7 @@ namespace Lorlenia.Tng.Customizations.Tests
         [Fact]
         public void AmericanizeTextReplacesTheConfiguredSpellings()
         {
-            string data = Rec("Audit", 1, "Title=\"The colour of organised work\"") + Rec("Audit", 2, "Title=\"Plain words\"");
+            string data = Rec("Audit", G(1), "Title=\"The colour of organised work\"") + Rec("Audit", G(2), "Title=\"Plain words\"");
             string config = "<root>\n<Property mid=\"Audit.Title\"/>\n<Entry gb=\"_colour\" us=\"_color\"/>\n<Entry gb=\"_organise\" us=\"_organize\"/>\n</root>";
 
             Run run = Run("AmericanizeText", data, "Config.xml", config);
@@ -97,17 +92,17 @@ namespace Lorlenia.Tng.Customizations.Tests
         [Fact]
         public void SetDefaultMatrixConfigurationSwitchesMatrixesAndClearsAssessments()
         {
-            string data = Rec("MatrixConfiguration", 1, "Name=\"5x5\" Default=\"false\"") + Rec("Client", 2, "") +
-                Rec("Audit", 3, "AuditState=\"" + Draft + "\"") + Rec("Audit", 4, "AuditState=\"" + Open + "\"") + Rec("Audit", 5, "AuditState=\"" + Closed + "\"") +
-                Rec("RiskTemplateAssessment", 10, "") + Rec("Completion", 11, "") + Rec("Approval", 12, "") +
-                Rec("RiskTemplate", 13, "CurrentAssessment=\"" + G(10) + "\" Completion=\"" + G(11) + "\" Approval=\"" + G(12) + "\"") +
-                Rec("ControlTemplate", 14, "Completion=\"" + G(15) + "\"") + Rec("Completion", 15, "") +
-                Rec("EntityRisk", 16, "CurrentAssessment=\"" + G(17) + "\" CurrentExternalAssessment=\"" + G(18) + "\"") + Rec("EntityRiskAssessment", 17, "") + Rec("EntityRiskAssessment", 18, "") +
-                Rec("EntityControl", 19, "CurrentAssessment=\"" + G(20) + "\" Approval=\"" + G(21) + "\"") + Rec("EntityControlAssessment", 20, "") + Rec("Approval", 21, "") +
-                Rec("Objective", 30, "Audit=\"" + G(3) + "\"") + Rec("Objective", 31, "Audit=\"" + G(5) + "\"") +
-                Rec("Risk", 32, "Objective=\"" + G(30) + "\" CurrentAssessment=\"" + G(34) + "\"") + Rec("Risk", 33, "Objective=\"" + G(31) + "\" CurrentAssessment=\"" + G(35) + "\"") +
-                Rec("RiskAssessment", 34, "") + Rec("RiskAssessment", 35, "") +
-                Rec("Control", 36, "ParentObjective=\"" + G(30) + "\" CurrentAssessment=\"" + G(37) + "\"") + Rec("ControlAssessment", 37, "");
+            string data = Rec("MatrixConfiguration", G(1), "Name=\"5x5\" Default=\"false\"") + Rec("Client", G(2), "") +
+                Rec("Audit", G(3), "AuditState=\"" + Draft + "\"") + Rec("Audit", G(4), "AuditState=\"" + Open + "\"") + Rec("Audit", G(5), "AuditState=\"" + Closed + "\"") +
+                Rec("RiskTemplateAssessment", G(10), "") + Rec("Completion", G(11), "") + Rec("Approval", G(12), "") +
+                Rec("RiskTemplate", G(13), "CurrentAssessment=\"" + G(10) + "\" Completion=\"" + G(11) + "\" Approval=\"" + G(12) + "\"") +
+                Rec("ControlTemplate", G(14), "Completion=\"" + G(15) + "\"") + Rec("Completion", G(15), "") +
+                Rec("EntityRisk", G(16), "CurrentAssessment=\"" + G(17) + "\" CurrentExternalAssessment=\"" + G(18) + "\"") + Rec("EntityRiskAssessment", G(17), "") + Rec("EntityRiskAssessment", G(18), "") +
+                Rec("EntityControl", G(19), "CurrentAssessment=\"" + G(20) + "\" Approval=\"" + G(21) + "\"") + Rec("EntityControlAssessment", G(20), "") + Rec("Approval", G(21), "") +
+                Rec("Objective", G(30), "Audit=\"" + G(3) + "\"") + Rec("Objective", G(31), "Audit=\"" + G(5) + "\"") +
+                Rec("Risk", G(32), "Objective=\"" + G(30) + "\" CurrentAssessment=\"" + G(34) + "\"") + Rec("Risk", G(33), "Objective=\"" + G(31) + "\" CurrentAssessment=\"" + G(35) + "\"") +
+                Rec("RiskAssessment", G(34), "") + Rec("RiskAssessment", G(35), "") +
+                Rec("Control", G(36), "ParentObjective=\"" + G(30) + "\" CurrentAssessment=\"" + G(37) + "\"") + Rec("ControlAssessment", G(37), "");
 
             Run run = Run("SetDefaultMatrixConfiguration", data, "Config.xml", "<root>\n<Name>5x5</Name>\n</root>");
 
@@ -139,7 +134,7 @@ namespace Lorlenia.Tng.Customizations.Tests
         [Fact]
         public void SetDefaultMatrixConfigurationNeedsOneConfigurationOfThatName()
         {
-            string data = Rec("MatrixConfiguration", 1, "Name=\"5x5\"") + Rec("MatrixConfiguration", 2, "Name=\"5x5\"");
+            string data = Rec("MatrixConfiguration", G(1), "Name=\"5x5\"") + Rec("MatrixConfiguration", G(2), "Name=\"5x5\"");
 
             Run noName = Run("SetDefaultMatrixConfiguration", data, "Config.xml", "<root />");
             Run twice = Run("SetDefaultMatrixConfiguration", data, "Config.xml", "<root>\n<Name>5x5</Name>\n</root>");
@@ -151,12 +146,12 @@ namespace Lorlenia.Tng.Customizations.Tests
         [Fact]
         public void RefreshAuditMilestonesAddsTheMissingMilestonesOfOpenAudits()
         {
-            string data = Rec("AuditType", 1, "") + Rec("AuditType", 2, "") + Rec("Person", 3, "") +
-                Rec("Milestone", 4, "Name=\"Any\" Active=\"true\" Order=\"2\"") +
-                Rec("Milestone", 5, "Name=\"Start\" Active=\"true\" Order=\"1\" AuditTypes=\"" + G(1) + "\" Mapping=\"Audit.StartMilestone\"") +
-                Rec("Milestone", 6, "Name=\"Off\" Active=\"false\"") + Rec("Milestone", 7, "Name=\"Other\" Active=\"true\" AuditTypes=\"" + G(2) + "\"") +
-                Rec("Audit", 10, "AuditState=\"" + Draft + "\" Type=\"" + G(1) + "\"") + Rec("Audit", 11, "AuditState=\"" + Open + "\"") +
-                Rec("Audit", 12, "AuditState=\"" + Closed + "\"") + Rec("Audit", 13, "AuditState=\"" + Draft + "\" OfflineCheckOut=\"" + G(3) + "\"");
+            string data = Rec("AuditType", G(1), "") + Rec("AuditType", G(2), "") + Rec("Person", G(3), "") +
+                Rec("Milestone", G(4), "Name=\"Any\" Active=\"true\" Order=\"2\"") +
+                Rec("Milestone", G(5), "Name=\"Start\" Active=\"true\" Order=\"1\" AuditTypes=\"" + G(1) + "\" Mapping=\"Audit.StartMilestone\"") +
+                Rec("Milestone", G(6), "Name=\"Off\" Active=\"false\"") + Rec("Milestone", G(7), "Name=\"Other\" Active=\"true\" AuditTypes=\"" + G(2) + "\"") +
+                Rec("Audit", G(10), "AuditState=\"" + Draft + "\" Type=\"" + G(1) + "\"") + Rec("Audit", G(11), "AuditState=\"" + Open + "\"") +
+                Rec("Audit", G(12), "AuditState=\"" + Closed + "\"") + Rec("Audit", G(13), "AuditState=\"" + Draft + "\" OfflineCheckOut=\"" + G(3) + "\"");
 
             Run run = Run("RefreshAuditMilestones", data);
 
@@ -178,10 +173,10 @@ namespace Lorlenia.Tng.Customizations.Tests
         [Fact]
         public void RefreshLastCurrentAuditsPointsEntitiesAndProcessesAtTheirLatestAudit()
         {
-            string data = Rec("Entity", 1, "") + Rec("EntityProcess", 2, "Entity=\"" + G(1) + "\"") + Rec("EntityProcess", 3, "Entity=\"" + G(1) + "\"") +
-                Rec("Entity", 4, "") + Rec("EntityProcess", 5, "Entity=\"" + G(4) + "\"") +
-                Rec("Audit", 6, "StartDate=\"2024-01-01T00:00:00\" Scope=\"" + G(2) + "\"") + Rec("Audit", 7, "StartDate=\"2025-01-01T00:00:00\" Scope=\"" + G(3) + "\"") +
-                Rec("Audit", 8, "StartDate=\"2023-01-01T00:00:00\" Scope=\"" + G(2) + " " + G(3) + "\"");
+            string data = Rec("Entity", G(1), "") + Rec("EntityProcess", G(2), "Entity=\"" + G(1) + "\"") + Rec("EntityProcess", G(3), "Entity=\"" + G(1) + "\"") +
+                Rec("Entity", G(4), "") + Rec("EntityProcess", G(5), "Entity=\"" + G(4) + "\"") +
+                Rec("Audit", G(6), "StartDate=\"2024-01-01T00:00:00\" Scope=\"" + G(2) + "\"") + Rec("Audit", G(7), "StartDate=\"2025-01-01T00:00:00\" Scope=\"" + G(3) + "\"") +
+                Rec("Audit", G(8), "StartDate=\"2023-01-01T00:00:00\" Scope=\"" + G(2) + " " + G(3) + "\"");
 
             Run run = Run("RefreshLastCurrentAudits", data);
 
@@ -197,12 +192,12 @@ namespace Lorlenia.Tng.Customizations.Tests
         public void MapMilestonesMapsALinkToAMilestone()
         {
             string updateLog = R("Behavior_UpdateLog");
-            string data = ActiveRules + Rec("BehaviorType", 1, "Guid=\"" + updateLog + "\"").Replace("Guid=\"" + G(1) + "\" ", "") +
-                Rec("Milestone", 2, "Name=\"Start\"") + Rec("Milestone", 3, "Name=\"End\"") +
-                Rec("Audit", 4, "") + Rec("Audit", 5, "") + Rec("AuditMilestone", 6, "Audit=\"" + G(4) + "\" Milestone=\"" + G(2) + "\"") +
-                Rec("AuditMilestone", 7, "Audit=\"" + G(5) + "\" Milestone=\"" + G(3) + "\"") +
-                Rec("UIDefinition", 8, "Name=\"Audit.Properties\" Type=\"Standard\" Xml=\"&lt;PropertyGrid&gt;&lt;Section Name='Definition'&gt;&lt;Cell Element='Audit.Name' /&gt;&lt;Cell Element='Audit.Title' /&gt;&lt;/Section&gt;&lt;/PropertyGrid&gt;\"") +
-                Rec("UIDefinition", 9, "Name=\"DataGridCellDefaults.Audit\" Type=\"Standard\" Xml=\"&lt;DataGridCellDefaults /&gt;\"");
+            string data = ActiveRules + Rec("BehaviorType", updateLog, "") +
+                Rec("Milestone", G(2), "Name=\"Start\"") + Rec("Milestone", G(3), "Name=\"End\"") +
+                Rec("Audit", G(4), "") + Rec("Audit", G(5), "") + Rec("AuditMilestone", G(6), "Audit=\"" + G(4) + "\" Milestone=\"" + G(2) + "\"") +
+                Rec("AuditMilestone", G(7), "Audit=\"" + G(5) + "\" Milestone=\"" + G(3) + "\"") +
+                Rec("UIDefinition", G(8), "Name=\"Audit.Properties\" Type=\"Standard\" Xml=\"&lt;PropertyGrid&gt;&lt;Section Name='Definition'&gt;&lt;Cell Element='Audit.Name' /&gt;&lt;Cell Element='Audit.Title' /&gt;&lt;/Section&gt;&lt;/PropertyGrid&gt;\"") +
+                Rec("UIDefinition", G(9), "Name=\"DataGridCellDefaults.Audit\" Type=\"Standard\" Xml=\"&lt;DataGridCellDefaults /&gt;\"");
             string config = "<Milestones>\n<Audit.StartMilestone>\n<Parameter Name=\"Milestone\">Start</Parameter>\n<Parameter Name=\"Location\">After</Parameter>\n" +
                 "<Parameter Name=\"RelativeTo\">Audit.Name</Parameter>\n</Audit.StartMilestone>\n</Milestones>";
 

@@ -17,16 +17,11 @@ namespace Lorlenia.Tng.Customizations.Tests
             return string.Format("cc000000-0000-4000-8000-{0:D12}", n);
         }
 
-        private static string Rec(string mid, int guid, string attributes)
-        {
-            return string.Format("<{0} Guid=\"{1}\" {2} />", mid, G(guid), attributes);
-        }
-
         [Fact]
         public void UpdateRetainNotifiesClientsAuditsAndStaff()
         {
-            string records = Rec("Client", 1, "RetainID=\"5\"") + Rec("Client", 2, "") + Rec("Audit", 3, "") +
-                Rec("Person", 4, "Type=\"" + Staff + "\" RetainID=\"7\"") + Rec("Person", 5, "Type=\"" + Contact + "\"") +
+            string records = Rec("Client", G(1), "RetainID=\"5\"") + Rec("Client", G(2), "") + Rec("Audit", G(3), "") +
+                Rec("Person", G(4), "Type=\"" + Staff + "\" RetainID=\"7\"") + Rec("Person", G(5), "Type=\"" + Contact + "\"") +
                 Setting(G(11), "Retain.Client.Source", "Name, RetainID, Code") + Setting(G(12), "Retain.Audit.Source", "Name, Code");
             string person = Setting(G(13), "Retain.Person.Source", "Name, RetainID");
 
@@ -50,9 +45,9 @@ namespace Lorlenia.Tng.Customizations.Tests
         [Fact]
         public void UpdateRetainBookingsNotifiesActiveStaffAssignments()
         {
-            string records = Rec("Person", 1, "Type=\"" + Staff + "\"") + Rec("Person", 2, "Type=\"" + Contact + "\"") +
-                Rec("AuditAssignment", 3, "Active=\"true\" Person=\"" + G(1) + "\"") + Rec("AuditAssignment", 4, "Active=\"false\" Person=\"" + G(1) + "\"") +
-                Rec("AuditAssignment", 5, "Active=\"true\" Person=\"" + G(2) + "\"") + Setting(G(10), "Retain.Enabled", "True");
+            string records = Rec("Person", G(1), "Type=\"" + Staff + "\"") + Rec("Person", G(2), "Type=\"" + Contact + "\"") +
+                Rec("AuditAssignment", G(3), "Active=\"true\" Person=\"" + G(1) + "\"") + Rec("AuditAssignment", G(4), "Active=\"false\" Person=\"" + G(1) + "\"") +
+                Rec("AuditAssignment", G(5), "Active=\"true\" Person=\"" + G(2) + "\"") + Setting(G(10), "Retain.Enabled", "True");
 
             Run run = Run("UpdateRetainBookings", records + Setting(G(11), "Retain.CreateBookings", "True"));
             Run off = Run("UpdateRetainBookings", records + Setting(G(11), "Retain.CreateBookings", "False"));
@@ -66,8 +61,8 @@ namespace Lorlenia.Tng.Customizations.Tests
         {
             string records = Setting(G(10), "Appearance.DefaultFont", "Tahoma") + Setting(G(11), "Appearance.DefaultFontSize", "8") +
                 "<Restriction Guid=\"" + G(12) + "\" Active=\"true\" />" +
-                Rec("Audit", 1, "Notes=\"Hello\"") + Rec("Audit", 2, "Notes=\"{\\rtf1\\ansi{\\fonttbl{\\f0\\fswiss Times New Roman;}}\\f0\\fs24 Hi}\"") +
-                Rec("Audit", 3, "Notes=\"\"") + Rec("Finding", 4, "Description=\"Found\"");
+                Rec("Audit", G(1), "Notes=\"Hello\"") + Rec("Audit", G(2), "Notes=\"{\\rtf1\\ansi{\\fonttbl{\\f0\\fswiss Times New Roman;}}\\f0\\fs24 Hi}\"") +
+                Rec("Audit", G(3), "Notes=\"\"") + Rec("Finding", G(4), "Description=\"Found\"");
             string config = "<root>\n<DefaultFont>Arial</DefaultFont>\n<DefaultFontSize>{0}</DefaultFontSize>\n<UpdateRichText>{1}</UpdateRichText>\n</root>";
 
             Run run = Run("SetDefaultFont", records, "Config.xml", string.Format(config, 11, "true"));
@@ -94,13 +89,13 @@ namespace Lorlenia.Tng.Customizations.Tests
         public void EnableLoggingSwitchesAuditLogsOnAndOff()
         {
             string logType = R("Behavior_SetLogEntity");
-            string audits = string.Concat(Enumerable.Range(100, 105).Select(n => Rec("Audit", n, "")));
+            string audits = string.Concat(Enumerable.Range(100, 105).Select(n => Rec("Audit", G(n), "")));
             string records = "<BehaviorType Guid=\"" + logType + "\" />" +
-                Rec("Behavior", 1, "Active=\"false\" Type=\"" + logType + "\" EntityType=\"Audit\"") +
+                Rec("Behavior", G(1), "Active=\"false\" Type=\"" + logType + "\" EntityType=\"Audit\"") +
                 "<Behavior Guid=\"" + R("Behavior_UpdateLog_AuditMilestoneAuditStart") + "\" Active=\"false\" />" +
                 "<Behavior Guid=\"" + R("Behavior_UpdateLog_AuditMilestoneAuditReport") + "\" Active=\"false\" />" +
                 "<Behavior Guid=\"" + R("Behavior_UpdateLog_AuditMilestoneAuditEnd") + "\" Active=\"false\" />" +
-                Setting(G(2), "AuditTrail.EnableLogs", "False") + audits + Rec("Audit_Log", 3, "Audit=\"" + G(100) + "\"");
+                Setting(G(2), "AuditTrail.EnableLogs", "False") + audits + Rec("Audit_Log", G(3), "Audit=\"" + G(100) + "\"");
             string config = "<root><Item entity=\"{0}\" log=\"{1}\"/></root>";
 
             Run run = Run("EnableLogging", records, "Config.xml", string.Format(config, "Audit", "true"));

@@ -87,6 +87,11 @@ namespace Lorlenia.Tng.Customizations.Tests
                 .Select(entry => (string)entry.Key).Where(name => name.StartsWith(prefix)).OrderBy(name => name);
         }
 
+        public static string Rec(string mid, string guid, string attributes)
+        {
+            return string.Format("<{0} Guid=\"{1}\" {2} />", mid, guid, attributes);
+        }
+
         public static string UIDefinition(string guid, string name, string type, string xml)
         {
             return new XElement("UIDefinition", new XAttribute("Guid", guid), new XAttribute("Name", name), new XAttribute("Type", type),
