@@ -48,7 +48,7 @@ namespace Lorlenia.Tng.Agent
                 {
                     XElement root = XElement.Parse(xml);
                     edit(root);
-                    model.Properties[mid].Value = root.ToString();
+                    model.Properties[mid].Value = root.ToString(SaveOptions.DisableFormatting);
                 }
             }
         }

@@ -313,6 +313,7 @@ namespace Lorlenia.Tng.Core
             {
                 text = text.Substring(0, 57) + "...";
             }
+            text = text == null ? null : text.Replace("\n", "\\n");
             return text == null ? "(none)" : text.Length == 0 || text.Any(char.IsWhiteSpace) ? "\"" + text + "\"" : text;
         }
     }

@@ -18,7 +18,16 @@ namespace Lorlenia.Tng.Host
         /// </summary>
         public static int Run(string dataFile, string customization, string folder, TextWriter output)
         {
-            EntityStore store = EntityStore.Load(dataFile);
+            EntityStore store;
+            try
+            {
+                store = EntityStore.Load(dataFile);
+            }
+            catch (Exception exception)
+            {
+                output.WriteLine("failed: " + exception.Message);
+                return 1;
+            }
             EntityStore.Current = store;
             var before = store.Snapshot();
 
