@@ -77,8 +77,8 @@ namespace Lorlenia.Tng.Messaging
     }
 
     /// <summary>
-    /// Criteria folded left to right. With a link path the group holds when some record reached
-    /// through the path meets its criteria.
+    /// Criteria folded left to right. With a link path (held as its Mid) the group holds when some
+    /// record reached through the path meets its criteria.
     /// </summary>
     [XmlRoot("Criteria")]
     public class CriteriaGroup : Criterion, IXmlSerializable

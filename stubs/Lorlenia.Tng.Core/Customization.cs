@@ -87,6 +87,10 @@ namespace Lorlenia.Tng.Core
             return Procedures.ContainsKey(name);
         }
 
+        /// <summary>
+        /// The stand-in runs every procedure from the customizations assembly, so only the class
+        /// name is kept.
+        /// </summary>
         public static void AddProcedure(string name, string className, string assemblyName, string description)
         {
             Procedures[name] = className;
