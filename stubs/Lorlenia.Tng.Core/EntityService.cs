@@ -108,7 +108,7 @@ namespace Lorlenia.Tng.Core
                 {
                     errors.AddRange(model.Errors);
                 }
-                else if (model.Created && this.store.Find(model.Uid) != null)
+                else if (model.Created && this.store.Contains(model.Uid.Guid))
                 {
                     errors.Add(new Error("Duplicate", string.Format("{0} already exists", model.Uid)));
                 }

@@ -204,9 +204,14 @@ namespace Lorlenia.Tng.Core
             return this.records.Where(record => record.Key.Mid == mid);
         }
 
+        internal bool Contains(Guid guid)
+        {
+            return this.byGuid.ContainsKey(guid);
+        }
+
         internal void Add(Record record)
         {
-            if (this.byGuid.ContainsKey(record.Key.Guid))
+            if (this.Contains(record.Key.Guid))
             {
                 throw new TngException(string.Format("{0} already exists", record.Key));
             }
