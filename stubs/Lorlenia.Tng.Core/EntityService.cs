@@ -451,11 +451,11 @@ namespace Lorlenia.Tng.Core
                 {
                     EntityMap map = new EntityMap(this.store);
                     UidChangeCue cue = state.Uid.ChangeCue;
-                    EntityModel model = cue == UidChangeCue.Create ? map.CreateEntity(state.Uid.Guid, state.Uid.Mid) : map.GetEntity(state.Uid);
                     if (cue == UidChangeCue.None)
                     {
                         throw new TngException(string.Format("{0} carries no change cue", state.Uid));
                     }
+                    EntityModel model = cue == UidChangeCue.Create ? map.CreateEntity(state.Uid.Guid, state.Uid.Mid) : map.GetEntity(state.Uid);
                     if (cue == UidChangeCue.Remove || cue == UidChangeCue.Delete)
                     {
                         map.DeleteEntity(state.Uid);

@@ -71,11 +71,7 @@ namespace Lorlenia.Tng.Messaging
 
         public void ReadXml(XmlReader reader)
         {
-            this.Read((XElement)XNode.ReadFrom(reader));
-        }
-
-        internal void Read(XElement element)
-        {
+            XElement element = (XElement)XNode.ReadFrom(reader);
             switch (this.TypeName.ToLowerInvariant())
             {
                 case "criteria":
