@@ -95,8 +95,10 @@ namespace Lorlenia.Tng.Customizations.Tests
                 "<Behavior Guid=\"" + R("Behavior_UpdateLog_AuditMilestoneAuditStart") + "\" Active=\"false\" />" +
                 "<Behavior Guid=\"" + R("Behavior_UpdateLog_AuditMilestoneAuditReport") + "\" Active=\"false\" />" +
                 "<Behavior Guid=\"" + R("Behavior_UpdateLog_AuditMilestoneAuditEnd") + "\" Active=\"false\" />" +
-                Setting(G(2), "AuditTrail.EnableLogs", "False") + audits + Rec("Audit_Log", G(3), "Audit=\"" + G(100) + "\"");
-            string config = "<root><Item entity=\"{0}\" log=\"{1}\"/></root>";
+                Rec("Behavior", G(4), "Active=\"false\" Type=\"" + logType + "\" EntityType=\"Attachment\"") +
+                "<Behavior Guid=\"" + R("Behavior_UpdateLog_DocumentInfoAttachment") + "\" Active=\"false\" />" +
+                Setting(G(2), "AuditTrail.EnableLogs", "False") + audits + Rec("Audit_Log", G(3), "Audit=\"" + G(100) + "\"") + Rec("Attachment", G(5), "");
+            string config = "<root><Item entity=\"{0}\" log=\"{1}\"/><Item entity=\"Attachment\" log=\"{1}\"/></root>";
 
             Run run = Run("EnableLogging", records, "Config.xml", string.Format(config, "Audit", "true"));
 
@@ -104,6 +106,7 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.All(run.Data.Elements("Behavior"), b => Assert.Equal("True", (string)b.Attribute("Active")));
             Assert.Equal(105, run.Data.Elements("Audit_Log").Select(l => (string)l.Attribute("Audit")).Distinct().Count());
             Assert.Equal(105, run.Data.Elements("Audit_Log").Count());
+            Assert.Equal(G(5), (string)run.Data.Elements("Attachment_Log").Single().Attribute("Attachment"));
             Assert.Equal("True", run.Setting("AuditTrail.EnableLogs"));
 
             Run again = run.Again("EnableLogging");
@@ -112,6 +115,7 @@ namespace Lorlenia.Tng.Customizations.Tests
             Run off = again.Again("EnableLogging", "Config.xml", string.Format(config, "Audit", "false"));
             Assert.All(off.Data.Elements("Behavior"), b => Assert.Equal("False", (string)b.Attribute("Active")));
             Assert.Empty(off.Data.Elements("Audit_Log"));
+            Assert.Empty(off.Data.Elements("Attachment_Log"));
             Assert.Equal("False", off.Setting("AuditTrail.EnableLogs"));
 
             Assert.Contains("failed: Procedure EnableLogs failed", Run("EnableLogging", records, "Config.xml", string.Format(config, "Finding", "true")).Output);
