@@ -91,9 +91,10 @@ namespace Lorlenia.Tng.Customizations
                         if (reader.Name != "root")
                         {
                             var name = reader.Name;
-                            // ReadElementString moves the reader past the element, so the loop's
-                            // next Read continues after it.
-                            var value = reader.ReadElementString();
+                            // ReadString leaves the reader on the element's end tag, so the loop's
+                            // next Read reaches the element after it, even with no whitespace
+                            // between them.
+                            var value = reader.ReadString();
 
                             switch (name)
                             {

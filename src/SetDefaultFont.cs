@@ -60,6 +60,8 @@ namespace Lorlenia.Tng.Customizations
         private void ReadConfiguration()
         {
             var configXml = Path.Combine(this.DirectoryName, CONFIG_FILE_NAME);
+            // ReadString leaves the reader on each element's end tag, so the loop's next Read
+            // reaches the following element even when no whitespace stands between them.
             using (var reader = XmlReader.Create(configXml))
             {
                 while (reader.Read())
@@ -74,17 +76,17 @@ namespace Lorlenia.Tng.Customizations
                             switch (name)
                             {
                                 case "DefaultFont":
-                                    this.DefaultFont = reader.ReadElementString();
+                                    this.DefaultFont = reader.ReadString();
                                     break;
                                 case "DefaultFontSize":
                                     // XmlConvert.ToInt16 throws on a missing or out-of-range size,
                                     // for example 40000. DefaultFontSize stays 0 if the element is
                                     // absent.
-                                    this.DefaultFontSize = XmlConvert.ToInt16(reader.ReadElementString());
+                                    this.DefaultFontSize = XmlConvert.ToInt16(reader.ReadString());
                                     break;
                                 case "UpdateRichText":
                                     // XmlConvert accepts "true", "false", "1" and "0".
-                                    this.UpdateRichText = XmlConvert.ToBoolean(reader.ReadElementString());
+                                    this.UpdateRichText = XmlConvert.ToBoolean(reader.ReadString());
                                     break;                                
                             }
                         }

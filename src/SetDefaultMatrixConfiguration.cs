@@ -76,8 +76,9 @@ namespace Lorlenia.Tng.Customizations
                     switch (xmlReader.Name)
                     {
                         case NAME_TAG:
-                            // Extract the name of the matrix configuration
-                            Name = xmlReader.ReadElementString();
+                            // Extract the name of the matrix configuration; ReadString stops on the
+                            // end tag, so the loop's next Read reaches an element right after it
+                            Name = xmlReader.ReadString();
                             break;
                         case CRITERIA_TAG:
                             // Extract the criteria used to select audits

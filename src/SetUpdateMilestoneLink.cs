@@ -46,7 +46,7 @@ namespace Lorlenia.Tng.Customizations
                             // This value is a link name that is joined onto both WorkPlan and
                             // Step. For example, SignOff "Milestone" gives "WorkPlan.Milestone"
                             // and "Step.Milestone".
-                            parameters.Add(name, reader.ReadElementString());
+                            parameters.Add(name, reader.ReadString());
                             break;
                     }
                 }

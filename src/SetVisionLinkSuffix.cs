@@ -35,7 +35,7 @@ namespace Lorlenia.Tng.Customizations
                         {
                             // If VisionLinkSuffix appears more than once, the last value is kept.
                             case "VisionLinkSuffix":
-                                VisionLinkSuffix = reader.ReadElementString();
+                                VisionLinkSuffix = reader.ReadString();
                                 break;
                         }
                     }

@@ -124,7 +124,7 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.Equal(G(35), run.Value(G(33), "CurrentAssessment"));
 
             Run closed = Run("SetDefaultMatrixConfiguration", data, "Config.xml",
-                "<root>\n<Name>5x5</Name>\n<Criteria><LinkedUid Mid=\"Audit.AuditState\" Guid=\"" + Closed + "\" /></Criteria>\n</root>");
+                "<root>\n<Name>5x5</Name><Criteria><LinkedUid Mid=\"Audit.AuditState\" Guid=\"" + Closed + "\" /></Criteria>\n</root>");
             Assert.Equal(G(1), closed.Value(G(5), "Configuration"));
             Assert.Null(closed.Value(G(3), "Configuration"));
             Assert.Null(closed.Value(G(33), "CurrentAssessment"));

@@ -76,6 +76,10 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.Equal("{\\rtf1\\ansi{\\fonttbl{\\f0 Arial;}}\\f0\\fs22 Found}", run.Value(G(4), "Description"));
             Assert.Equal("True", run.Value(G(12), "Active"));
 
+            Run adjacent = Run("SetDefaultFont", records, "Config.xml", string.Format(config, 11, "true").Replace("\n", ""));
+            Assert.Equal("11", adjacent.Setting("Appearance.DefaultFontSize"));
+            Assert.Equal(run.Value(G(1), "Notes"), adjacent.Value(G(1), "Notes"));
+
             Run settingsOnly = Run("SetDefaultFont", records, "Config.xml", string.Format(config, 11, "false"));
             Assert.Equal("11", settingsOnly.Setting("Appearance.DefaultFontSize"));
             Assert.Equal("Hello", settingsOnly.Value(G(1), "Notes"));

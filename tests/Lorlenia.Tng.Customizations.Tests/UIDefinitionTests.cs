@@ -165,6 +165,9 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.Equal("False", single.Value(workflow, "Active"));
             Assert.Equal(G(23), single.Value(G(25), "Document"));
 
+            Run chosen = multi.Again("SetClientMode", "Config.xml", "<root><Mode>Single</Mode><Guid>" + G(31) + "</Guid></root>");
+            Assert.Equal(G(31), chosen.Setting("Client.Guid"));
+
             Run none = Run("SetClientMode", records, "Config.xml", "<root>\n<Mode>Single</Mode>\n</root>");
             Assert.Contains("failed: SetClientMode cannot be run because no clients exist", none.Output);
         }
