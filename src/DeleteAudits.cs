@@ -31,14 +31,19 @@ namespace Lorlenia.Tng.Customizations
 			ProcedureResult restrictionResult = EntityServiceHelper.DisableBusinessRules(EntityService, "Restriction");
 			ProcedureResult validationResult = EntityServiceHelper.DisableBusinessRules(EntityService, "Validation");
 
-			// The audit criteria are rebased onto the Finding.ParentAudit path, so exactly the
-			// findings of the matching audits are selected.
-			Delete("Finding", CriteriaGroup.BuildFromPath("Finding.ParentAudit", Criteria));			
-			Delete("Audit", Criteria);
-
-			// If a delete throws, these re-enable calls are skipped and the rules stay off.
-			EntityServiceHelper.EnableBusinessRules(EntityService, validationResult);
-			EntityServiceHelper.EnableBusinessRules(EntityService, restrictionResult);
+			try
+			{
+				// The audit criteria are rebased onto the Finding.ParentAudit path, so exactly the
+				// findings of the matching audits are selected.
+				Delete("Finding", CriteriaGroup.BuildFromPath("Finding.ParentAudit", Criteria));			
+				Delete("Audit", Criteria);
+			}
+			finally
+			{
+				// Also when a delete throws, so the rules do not stay off.
+				EntityServiceHelper.EnableBusinessRules(EntityService, validationResult);
+				EntityServiceHelper.EnableBusinessRules(EntityService, restrictionResult);
+			}
 		}
 
 		private void Delete(string mid, ICriterion criteria)

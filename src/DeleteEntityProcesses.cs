@@ -20,34 +20,39 @@ namespace Lorlenia.Tng.Customizations
 			// the removals.
 			ProcedureResult result = EntityServiceHelper.DisableBusinessRules(EntityService, "Restriction");
 
-			List<UniqueKey> keepers = new List<UniqueKey>();
-			keepers.AddRange(GetKeepers("Action", "Action.EntityProcess"));
-			keepers.AddRange(GetKeepers("Attachment", "Attachment.EntityProcess"));
-			keepers.AddRange(GetKeepers("Audit", "Audit.Scope"));
-			keepers.AddRange(GetKeepers("EntityAssignment", "EntityAssignment.Processes"));
-			keepers.AddRange(GetKeepers("EntityObjective", "EntityObjective.EntityProcess"));
-			keepers.AddRange(GetKeepers("EntityProcessPeriod", "EntityProcessPeriod.EntityProcess"));
-			keepers.AddRange(GetKeepers("Finding", "Finding.EntityProcess"));
-			keepers.AddRange(GetKeepers("Incident", "Incident.Scope"));
-			keepers.AddRange(GetKeepers("KeyIssue", "KeyIssue.Scope"));
-			keepers.AddRange(GetKeepers("Note", "Note.EntityProcess"));
-			keepers.AddRange(GetKeepers("Objective", "Objective.EntityProcess"));
-			keepers.AddRange(GetKeepers("Problem", "Problem.Scope"));
-
-			// Contains on a list is a linear scan, so this loop costs keepers times inactive
-			// processes.
-			foreach (UniqueKey uid in GetUids())
+			try
 			{
-				if (!keepers.Contains(uid))
+				List<UniqueKey> keepers = new List<UniqueKey>();
+				keepers.AddRange(GetKeepers("Action", "Action.EntityProcess"));
+				keepers.AddRange(GetKeepers("Attachment", "Attachment.EntityProcess"));
+				keepers.AddRange(GetKeepers("Audit", "Audit.Scope"));
+				keepers.AddRange(GetKeepers("EntityAssignment", "EntityAssignment.Processes"));
+				keepers.AddRange(GetKeepers("EntityObjective", "EntityObjective.EntityProcess"));
+				keepers.AddRange(GetKeepers("EntityProcessPeriod", "EntityProcessPeriod.EntityProcess"));
+				keepers.AddRange(GetKeepers("Finding", "Finding.EntityProcess"));
+				keepers.AddRange(GetKeepers("Incident", "Incident.Scope"));
+				keepers.AddRange(GetKeepers("KeyIssue", "KeyIssue.Scope"));
+				keepers.AddRange(GetKeepers("Note", "Note.EntityProcess"));
+				keepers.AddRange(GetKeepers("Objective", "Objective.EntityProcess"));
+				keepers.AddRange(GetKeepers("Problem", "Problem.Scope"));
+
+				// Contains on a list is a linear scan, so this loop costs keepers times inactive
+				// processes.
+				foreach (UniqueKey uid in GetUids())
 				{
-					EntityState es = new EntityState(uid);
-					es.Uid.ChangeCue = UidChangeCue.Remove;
-					EntityServiceHelper.SaveEntity(EntityService, es);
+					if (!keepers.Contains(uid))
+					{
+						EntityState es = new EntityState(uid);
+						es.Uid.ChangeCue = UidChangeCue.Remove;
+						EntityServiceHelper.SaveEntity(EntityService, es);
+					}
 				}
 			}
-
-			// Rules are re-enabled only when every removal succeeds.
-			EntityServiceHelper.EnableBusinessRules(EntityService, result);
+			finally
+			{
+				// Rules are re-enabled also when a removal fails.
+				EntityServiceHelper.EnableBusinessRules(EntityService, result);
+			}
 		}
 
 		private IEnumerable<UniqueKey> GetKeepers(string mid, string path)

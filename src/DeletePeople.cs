@@ -30,16 +30,21 @@ namespace Lorlenia.Tng.Customizations
 			ProcedureResult restrictionResult = EntityServiceHelper.DisableBusinessRules(EntityService, "Restriction");
 			ProcedureResult validationResult = EntityServiceHelper.DisableBusinessRules(EntityService, "Validation");
 
-			foreach (string person in People)
+			try
 			{
-				Dictionary<string, object> parameters = new Dictionary<string, object>();
-				// The key must stay "Person", the parameter name that DeletePerson reads.
-				parameters.Add(PERSON_TAG, person);
-				EntityServiceHelper.ExecuteProcedure(EntityService, "DeletePerson", parameters);
+				foreach (string person in People)
+				{
+					Dictionary<string, object> parameters = new Dictionary<string, object>();
+					// The key must stay "Person", the parameter name that DeletePerson reads.
+					parameters.Add(PERSON_TAG, person);
+					EntityServiceHelper.ExecuteProcedure(EntityService, "DeletePerson", parameters);
+				}
 			}
-
-			EntityServiceHelper.EnableBusinessRules(EntityService, validationResult);
-			EntityServiceHelper.EnableBusinessRules(EntityService, restrictionResult);
+			finally
+			{
+				EntityServiceHelper.EnableBusinessRules(EntityService, validationResult);
+				EntityServiceHelper.EnableBusinessRules(EntityService, restrictionResult);
+			}
 		}
 
 		private void GetConfiguration()

@@ -24,20 +24,25 @@ namespace Lorlenia.Tng.Customizations
             this.Initialize();
 
             // Restriction rules are switched off while logs are created or deleted and switched
-            // back on from the returned result; an exception before line 38 leaves them off.
+            // back on from the returned result, also when the work throws.
             ProcedureResult result = EntityServiceHelper.DisableBusinessRules(this.EntityService, "Restriction");
 
-            // Each configured record type is handled in file order; the dictionary holds each
-            // entity once, since a duplicate entity attribute makes the config reader throw.
-            foreach (KeyValuePair<string, bool> pair in this.Configuration)
-                this.ProcessItem(pair.Key, pair.Value);
+            try
+            {
+                // Each configured record type is handled in file order; the dictionary holds each
+                // entity once, since a duplicate entity attribute makes the config reader throw.
+                foreach (KeyValuePair<string, bool> pair in this.Configuration)
+                    this.ProcessItem(pair.Key, pair.Value);
 
-            // The setting reflects every active SetLogEntity behavior, not only those in this
-            // config, so types enabled elsewhere keep it true.
-            int count = this.CountLoggedEntities();
-            this.UpdateSetting(count != 0);
-
-            EntityServiceHelper.EnableBusinessRules(this.EntityService, result);
+                // The setting reflects every active SetLogEntity behavior, not only those in this
+                // config, so types enabled elsewhere keep it true.
+                int count = this.CountLoggedEntities();
+                this.UpdateSetting(count != 0);
+            }
+            finally
+            {
+                EntityServiceHelper.EnableBusinessRules(this.EntityService, result);
+            }
         }
 
         private void Initialize()

@@ -17,14 +17,19 @@ namespace Lorlenia.Tng.Customizations
 		protected override void DoWork()
 		{
             CustomizationConfiguration config = CustomizationConfiguration.ReadXml(Path.Combine(this.DirectoryName, CONFIG_FILE_NAME));
-            // Restriction rules stay off while all milestones are mapped; a failure in one mapping
-            // throws before they are enabled again.
+            // Restriction rules stay off while all milestones are mapped; they are enabled again
+            // also when a mapping fails.
             ProcedureResult result = EntityServiceHelper.DisableBusinessRules(this.EntityService, "Restriction");
 
-            foreach (Dictionary<string, object> parameters in config)
-                EntityServiceHelper.ExecuteProcedure(this.EntityService, "MapMilestone", parameters);
-
-            EntityServiceHelper.EnableBusinessRules(this.EntityService, result);
+            try
+            {
+                foreach (Dictionary<string, object> parameters in config)
+                    EntityServiceHelper.ExecuteProcedure(this.EntityService, "MapMilestone", parameters);
+            }
+            finally
+            {
+                EntityServiceHelper.EnableBusinessRules(this.EntityService, result);
+            }
 		}
 	}
 }

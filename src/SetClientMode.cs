@@ -174,26 +174,35 @@ namespace Lorlenia.Tng.Customizations
         private void UpdateUIDefinitions()
         {
             // Restriction business rules are disabled around the procedure, and the returned
-            // result is needed to enable them again. If the procedure throws, the rules stay
-            // disabled.
+            // result is needed to enable them again, also when the procedure throws.
             var result = EntityServiceHelper.DisableBusinessRules(this.EntityService, "Restriction");
 
-            IDictionary<string, object> parameters = new Dictionary<string, object>();
-            parameters["mode"] = this.Mode;
-            EntityServiceHelper.ExecuteProcedure(this.EntityService, "UpdateClientModeUIDefinitions", parameters);
-
-            EntityServiceHelper.EnableBusinessRules(this.EntityService, result);
+            try
+            {
+                IDictionary<string, object> parameters = new Dictionary<string, object>();
+                parameters["mode"] = this.Mode;
+                EntityServiceHelper.ExecuteProcedure(this.EntityService, "UpdateClientModeUIDefinitions", parameters);
+            }
+            finally
+            {
+                EntityServiceHelper.EnableBusinessRules(this.EntityService, result);
+            }
         }
 
         private void UpdateViews()
         {
             var result = EntityServiceHelper.DisableBusinessRules(this.EntityService, "Restriction");
 
-            IDictionary<string, object> parameters = new Dictionary<string, object>();
-            parameters["mode"] = this.Mode;
-            EntityServiceHelper.ExecuteProcedure(this.EntityService, "UpdateClientModeViews", parameters);
-
-            EntityServiceHelper.EnableBusinessRules(this.EntityService, result);
+            try
+            {
+                IDictionary<string, object> parameters = new Dictionary<string, object>();
+                parameters["mode"] = this.Mode;
+                EntityServiceHelper.ExecuteProcedure(this.EntityService, "UpdateClientModeViews", parameters);
+            }
+            finally
+            {
+                EntityServiceHelper.EnableBusinessRules(this.EntityService, result);
+            }
         }
 
         private void UpdateWorkflows()

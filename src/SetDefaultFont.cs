@@ -29,31 +29,36 @@ namespace Lorlenia.Tng.Customizations
                 // disable business rules
                 var key = EntityServiceHelper.DisableBusinessRules(this.EntityService, "Restriction");
 
-                // loop all entity types
-                foreach (EntityType entityType in TypeStore.GetEntityTypes())
+                try
                 {
-                    // loop all properties
-                    foreach (PropertyType propertyType in entityType.Properties)
+                    // loop all entity types
+                    foreach (EntityType entityType in TypeStore.GetEntityTypes())
                     {
-                        // if the property is of type richtext
-                        if (propertyType.DataType.ToLower() == "richtext")
+                        // loop all properties
+                        foreach (PropertyType propertyType in entityType.Properties)
                         {
-                            // apply new (default) font
-                            // create the parameters needed for the procedure
-                            IDictionary<string, object> parameters = new Dictionary<string, object>();
-                            parameters.Add("DefaultFont", this.DefaultFont);
-                            parameters.Add("DefaultFontSize", this.DefaultFontSize);
-                            // The procedure is run once per rich text property, passing its Mid.
-                            parameters.Add("Property", propertyType.Mid);
+                            // if the property is of type richtext
+                            if (propertyType.DataType.ToLower() == "richtext")
+                            {
+                                // apply new (default) font
+                                // create the parameters needed for the procedure
+                                IDictionary<string, object> parameters = new Dictionary<string, object>();
+                                parameters.Add("DefaultFont", this.DefaultFont);
+                                parameters.Add("DefaultFontSize", this.DefaultFontSize);
+                                // The procedure is run once per rich text property, passing its Mid.
+                                parameters.Add("Property", propertyType.Mid);
 
-                            // execute the fonts update
-                            EntityServiceHelper.ExecuteProcedure(this.EntityService, "UpdateRichTextFont", parameters);
+                                // execute the fonts update
+                                EntityServiceHelper.ExecuteProcedure(this.EntityService, "UpdateRichTextFont", parameters);
+                            }
                         }
                     }
                 }
-
-                // enable business rules
-                EntityServiceHelper.EnableBusinessRules(this.EntityService, key);
+                finally
+                {
+                    // enable business rules, also when an update fails
+                    EntityServiceHelper.EnableBusinessRules(this.EntityService, key);
+                }
             }
         }
 

@@ -36,28 +36,33 @@ namespace Lorlenia.Tng.Customizations
             // Disable governance
             ProcedureResult governance = EntityServiceHelper.DisableBusinessRules(this.EntityService, "Restriction");
 
-            // Update settings for existing matrix configuration files
-            UpdateDefault(uid);
-            // Clients always get the new configuration. Audits only get it when they match
-            // Criteria.
-            UpdateMatrix("Client", null, uid);
-            // Template and entity-level risks and controls are cleared without any filter, because
-            // their assessments would no longer fit the new matrix.
-            ClearAssessments("RiskTemplate", null);
-            ClearAssessments("ControlTemplate", null);
-            ClearAssessments("EntityRisk", null); // RF202360139
-            ClearAssessments("EntityControl", null); // RF202360139
-            // Audits are updated before their risks and controls are cleared. Both steps use the
-            // same Criteria, so only the objectives of the audits that were switched lose their
-            // assessments.
-            UpdateMatrix("Audit", Criteria, uid);
-            // The path links each risk through its objective to an audit, so Criteria is applied
-            // to the audit and not to the risk.
-            ClearAssessments("Risk", CriteriaGroup.BuildFromPath("Risk.Objective\\Objective.Audit", Criteria));
-            ClearAssessments("Control", CriteriaGroup.BuildFromPath("Control.ParentObjective\\Objective.Audit", Criteria));
-
-            // Enable governance
-            EntityServiceHelper.EnableBusinessRules(this.EntityService, governance);            
+            try
+            {
+                // Update settings for existing matrix configuration files
+                UpdateDefault(uid);
+                // Clients always get the new configuration. Audits only get it when they match
+                // Criteria.
+                UpdateMatrix("Client", null, uid);
+                // Template and entity-level risks and controls are cleared without any filter, because
+                // their assessments would no longer fit the new matrix.
+                ClearAssessments("RiskTemplate", null);
+                ClearAssessments("ControlTemplate", null);
+                ClearAssessments("EntityRisk", null); // RF202360139
+                ClearAssessments("EntityControl", null); // RF202360139
+                // Audits are updated before their risks and controls are cleared. Both steps use the
+                // same Criteria, so only the objectives of the audits that were switched lose their
+                // assessments.
+                UpdateMatrix("Audit", Criteria, uid);
+                // The path links each risk through its objective to an audit, so Criteria is applied
+                // to the audit and not to the risk.
+                ClearAssessments("Risk", CriteriaGroup.BuildFromPath("Risk.Objective\\Objective.Audit", Criteria));
+                ClearAssessments("Control", CriteriaGroup.BuildFromPath("Control.ParentObjective\\Objective.Audit", Criteria));
+            }
+            finally
+            {
+                // Enable governance, also when an update fails
+                EntityServiceHelper.EnableBusinessRules(this.EntityService, governance);            
+            }
         }
 
         /// <summary>

@@ -16,16 +16,21 @@ namespace Lorlenia.Tng.Customizations
 
         protected override void DoWork()
         {
-            // Restriction rules are turned off while the behaviours are updated. An exception
-            // thrown by the procedure skips turning them back on.
+            // Restriction rules are turned off while the behaviours are updated, and turned back
+            // on also when reading the config or the procedure throws.
             ProcedureResult disabledGovernance = EntityServiceHelper.DisableBusinessRules(this.EntityService, "Restriction");
 
-            IDictionary<string, object> parameters = GetParameters();
-            // Uses the values read from the config as the parameters for
-            // UpdateMilestoneLinkBehaviors.
-            EntityServiceHelper.ExecuteProcedure(this.EntityService, "UpdateMilestoneLinkBehaviors", parameters);
-
-            EntityServiceHelper.EnableBusinessRules(this.EntityService, disabledGovernance);
+            try
+            {
+                IDictionary<string, object> parameters = GetParameters();
+                // Uses the values read from the config as the parameters for
+                // UpdateMilestoneLinkBehaviors.
+                EntityServiceHelper.ExecuteProcedure(this.EntityService, "UpdateMilestoneLinkBehaviors", parameters);
+            }
+            finally
+            {
+                EntityServiceHelper.EnableBusinessRules(this.EntityService, disabledGovernance);
+            }
         }
 
         private IDictionary<string, object> GetParameters()

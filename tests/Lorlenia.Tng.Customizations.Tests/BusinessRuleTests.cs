@@ -101,6 +101,11 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.Equal("Step.Milestone", run.Value(G(2), "Value"));
             Assert.Equal("True", run.Value(G(3), "Active"));
             Assert.Equal("False", run.Value(G(4), "Active"));
+
+            Run twice = Run("SetUpdateMilestoneLink", data, "Config.xml", "<root><SignOff>Milestone</SignOff><SignOff>Other</SignOff></root>");
+            Assert.Equal(1, twice.ExitCode);
+            Assert.Equal("WorkPlan.Old", twice.Value(G(1), "Value"));
+            Assert.Equal("True", twice.Value(G(3), "Active"));
         }
 
         [Theory]

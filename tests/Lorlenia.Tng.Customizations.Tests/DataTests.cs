@@ -58,6 +58,11 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.NotNull(run.Record(G(3)));
             Assert.NotNull(run.Record(G(5)));
             AssertRulesActive(run);
+
+            Run unknown = Run("DeleteAudits", data, "Config.xml", "<root>\n<Criteria><Comparison Mid=\"Audit.Nope\">Q1</Comparison></Criteria>\n</root>");
+            Assert.Equal(1, unknown.ExitCode);
+            Assert.NotNull(unknown.Record(G(1)));
+            AssertRulesActive(unknown);
         }
 
         [Fact]
@@ -129,6 +134,10 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.Null(closed.Value(G(3), "Configuration"));
             Assert.Null(closed.Value(G(33), "CurrentAssessment"));
             Assert.Equal(G(34), closed.Value(G(32), "CurrentAssessment"));
+
+            Run unknown = Run("SetDefaultMatrixConfiguration", ActiveRules + data, "Config.xml", "<root>\n<Name>5x5</Name>\n<Criteria><Comparison Mid=\"Audit.Nope\">Q1</Comparison></Criteria>\n</root>");
+            Assert.Equal(1, unknown.ExitCode);
+            AssertRulesActive(unknown);
         }
 
         [Fact]
@@ -219,6 +228,7 @@ namespace Lorlenia.Tng.Customizations.Tests
 
             Run unknown = Run("MapMilestones", data, "Config.xml", config.Replace(">Start<", ">Middle<"));
             Assert.Contains("MapMilestone procedure could not execute query to fetch milestone Middle", unknown.Output);
+            AssertRulesActive(unknown);
         }
     }
 }

@@ -101,7 +101,8 @@ namespace Lorlenia.Tng.Customizations.Tests
                 "<Behavior Guid=\"" + R("Behavior_UpdateLog_AuditMilestoneAuditEnd") + "\" Active=\"false\" />" +
                 Rec("Behavior", G(4), "Active=\"false\" Type=\"" + logType + "\" EntityType=\"Attachment\"") +
                 "<Behavior Guid=\"" + R("Behavior_UpdateLog_DocumentInfoAttachment") + "\" Active=\"false\" />" +
-                Setting(G(2), "AuditTrail.EnableLogs", "False") + audits + Rec("Audit_Log", G(3), "Audit=\"" + G(100) + "\"") + Rec("Attachment", G(5), "");
+                Setting(G(2), "AuditTrail.EnableLogs", "False") + audits + Rec("Audit_Log", G(3), "Audit=\"" + G(100) + "\"") + Rec("Attachment", G(5), "") +
+                Rec("Restriction", G(6), "Active=\"true\"");
             string config = "<root><Item entity=\"{0}\" log=\"{1}\"/><Item entity=\"Attachment\" log=\"{1}\"/></root>";
 
             Run run = Run("EnableLogging", records, "Config.xml", string.Format(config, "Audit", "true"));
@@ -122,7 +123,9 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.Empty(off.Data.Elements("Attachment_Log"));
             Assert.Equal("False", off.Setting("AuditTrail.EnableLogs"));
 
-            Assert.Contains("failed: Procedure EnableLogs failed", Run("EnableLogging", records, "Config.xml", string.Format(config, "Finding", "true")).Output);
+            Run unknown = Run("EnableLogging", records, "Config.xml", string.Format(config, "Finding", "true"));
+            Assert.Contains("failed: Procedure EnableLogs failed", unknown.Output);
+            Assert.Equal("True", unknown.Value(G(6), "Active"));
             Assert.Contains("failed: String 'maybe' was not recognized as a valid Boolean.", Run("EnableLogging", records, "Config.xml", string.Format(config, "Audit", "maybe")).Output);
         }
 

@@ -170,6 +170,10 @@ namespace Lorlenia.Tng.Customizations.Tests
 
             Run none = Run("SetClientMode", records, "Config.xml", "<root>\n<Mode>Single</Mode>\n</root>");
             Assert.Contains("failed: SetClientMode cannot be run because no clients exist", none.Output);
+
+            Run noGrids = Run("SetClientMode", records.Substring(0, records.IndexOf("<UIDefinition")) + clients, "Config.xml", "<root>\n<Mode>Multi</Mode>\n</root>");
+            Assert.Contains("failed: Procedure UpdateClientModeUIDefinitions failed", noGrids.Output);
+            Assert.Equal("True", noGrids.Value(G(1), "Active"));
         }
     }
 }
