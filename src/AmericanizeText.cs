@@ -61,7 +61,7 @@ namespace Lorlenia.Tng.Customizations
             Properties = new Dictionary<string, List<string>>();
             Entries = new Dictionary<string, string>();
 
-            XmlReader reader = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
+            using XmlReader reader = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
 
             while (reader.Read())
             {

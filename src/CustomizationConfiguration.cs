@@ -24,7 +24,7 @@ namespace Lorlenia.Tng.Customizations
         {
             CustomizationConfiguration config = new CustomizationConfiguration();
 
-            XmlReader reader = XmlReader.Create(configXml);
+            using XmlReader reader = XmlReader.Create(configXml);
             
             while (reader.Read())
             {

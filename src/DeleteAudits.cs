@@ -65,7 +65,7 @@ namespace Lorlenia.Tng.Customizations
 			// to the deletes.
 			Criteria = null;
 
-			XmlReader r = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
+			using XmlReader r = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
 			while (r.Read())
 			{
 				if (r.IsStartElement())

@@ -51,7 +51,7 @@ namespace Lorlenia.Tng.Customizations
 		{
 			People = new List<string>();
 			
-			XmlReader r = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
+			using XmlReader r = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
 			while (r.Read())
 			{
 				if (r.IsStartElement())

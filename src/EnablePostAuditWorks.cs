@@ -28,7 +28,7 @@ namespace Lorlenia.Tng.Customizations
 		{
 			IList<IDictionary<string, object>> rows = new List<IDictionary<string, object>>();
 
-			XmlReader r = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
+			using XmlReader r = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
 			while (r.Read())
 			{
 				// Any element carrying both an entity and a setting attribute counts, whatever its

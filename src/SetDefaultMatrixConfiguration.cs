@@ -71,7 +71,7 @@ namespace Lorlenia.Tng.Customizations
         /// <param name="configXml">the configuration xml file</param>
         private void ReadXml(string configXml)
         {
-            XmlReader xmlReader = XmlReader.Create(configXml);
+            using XmlReader xmlReader = XmlReader.Create(configXml);
             while (xmlReader.Read())
             {
                 if (xmlReader.IsStartElement())

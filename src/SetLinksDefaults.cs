@@ -37,7 +37,7 @@ namespace Lorlenia.Tng.Customizations
         private void GetConfiguration()
         {           
             Links = new Dictionary<string,string>();
-            XmlReader reader = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
+            using XmlReader reader = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
             while (reader.Read())
             {
                 // Only Link elements are read. The Name and DefaultField values come from

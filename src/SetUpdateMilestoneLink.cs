@@ -36,7 +36,7 @@ namespace Lorlenia.Tng.Customizations
         private IDictionary<string, object> GetParameters()
         {
             IDictionary<string, object> parameters = new Dictionary<string, object>();
-            XmlReader reader = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
+            using XmlReader reader = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
             while (reader.Read())
             {
                 if (reader.IsStartElement() && reader.Name != "root")

@@ -24,7 +24,7 @@ namespace Lorlenia.Tng.Customizations
 
         private void ReadConfiguration()
         {
-            XmlReader reader = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
+            using XmlReader reader = XmlReader.Create(Path.Combine(DirectoryName, CONFIG_FILE_NAME));
             while (reader.Read())
             {
                 if (reader.IsStartElement())

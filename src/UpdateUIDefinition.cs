@@ -37,7 +37,7 @@ namespace Lorlenia.Tng.Customizations
             // Fragment conformance lets the file hold comments and several top-level elements
             // without a single root element.
             xmlReaderSettings.ConformanceLevel = ConformanceLevel.Fragment;
-            XmlReader reader = XmlReader.Create(file.FullName, xmlReaderSettings);
+            using XmlReader reader = XmlReader.Create(file.FullName, xmlReaderSettings);
 
             // Reads the definition from the xml file.
             string definitionName = this.ReadXmlComment(reader);

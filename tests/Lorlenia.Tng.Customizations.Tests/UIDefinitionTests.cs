@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Lorlenia.Tng.Core;
@@ -115,6 +116,7 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.Equal(new[] { "Definition", "Audit.Name", "Audit.Region" }, Items(run, "Audit.Properties"));
             Assert.Equal(new[] { "Definition", "Audit.Name", "Audit.Region" }, Items(run, "Audit.Properties", "Xml_Default"));
             Assert.Null(run.Record(G(2)));
+            File.Open(Path.Combine(run.Folder, "UIDefinitions", "update.xml"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
             Run invalid = Run("UpdateUIDefinitions", records, "UIDefinitions/bad.xml", "<!--Audit.Properties-->\n<!--Bogus-->\n");
             Assert.Contains("Cannot apply instruction Bogus because it is not valid", invalid.Output);
