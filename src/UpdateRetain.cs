@@ -36,6 +36,7 @@ namespace Lorlenia.Tng.Customizations
             {
                 // closes transaction so that all notification and message objects are cleared down
                 TngNotify.EndTransaction(transaction, false);
+                throw;
             }
         }
 

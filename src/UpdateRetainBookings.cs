@@ -44,14 +44,15 @@ namespace Lorlenia.Tng.Customizations
                         throw new TngException(string.Format("UpdateRetainBookings could not execute query to fetch audit assignments"), results.Errors);
                     }
                 } 
-                // The transaction is committed only if no error happened. Any exception is caught,
-                // so the notifications are dropped and the error is not passed on.
+                // The transaction is committed only if no error happened. On an exception the
+                // notifications are dropped and the error is passed on.
                 TngNotify.EndTransaction(transaction, true);
             }
             catch
             {
                 // closes transaction so that all notification and message objects are cleared down
                 TngNotify.EndTransaction(transaction, false);
+                throw;
             }
         }
 

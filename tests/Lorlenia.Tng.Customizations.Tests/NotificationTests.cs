@@ -38,8 +38,8 @@ namespace Lorlenia.Tng.Customizations.Tests
 
             Assert.Equal("", Run("UpdateRetain", records + person + Setting(G(10), "Retain.Enabled", "False")).Output);
             Run missing = Run("UpdateRetain", records + Setting(G(10), "Retain.Enabled", "True"));
-            Assert.Equal(0, missing.ExitCode);
-            Assert.Equal("", missing.Output);
+            Assert.Equal(1, missing.ExitCode);
+            Assert.Equal("failed: System setting Retain.Person.Source does not exist", missing.Output.Trim());
         }
 
         [Fact]
@@ -54,6 +54,10 @@ namespace Lorlenia.Tng.Customizations.Tests
 
             Assert.Equal("notified UpdateRetain AuditAssignment " + G(3), run.Output.Trim());
             Assert.Equal("", off.Output);
+
+            Run unreadable = Run("UpdateRetainBookings", records + Setting(G(11), "Retain.CreateBookings", "Yes"));
+            Assert.Equal(1, unreadable.ExitCode);
+            Assert.Equal("failed: String 'Yes' was not recognized as a valid Boolean.", unreadable.Output.Trim());
         }
 
         [Fact]
