@@ -16,8 +16,8 @@ namespace Lorlenia.Tng.Customizations
   public class ConfigureElement : Procedure
     {
         /// <summary>
-        /// Static, so it is shared by every instance and built only once per process. Changes made
-        /// later to the restriction "notifications" it was read from are not picked up.
+        /// Cleared at the start of every call, so each call reads the restriction "notifications"
+        /// as they stand then.
         /// </summary>
         private static List<Section> _sections;
 
@@ -41,11 +41,12 @@ namespace Lorlenia.Tng.Customizations
     
         /// <summary>
         /// Segmentation is reset first so the output from an earlier run of this instance is never
-        /// reported again.
+        /// reported again; the sections are read again for the same reason.
         /// </summary>
         protected override void Invoke()
         {
             this.Segmentation = null;
+            _sections = null;
 
             String element = GetParameter<String>("Name");
 
@@ -1439,9 +1440,9 @@ namespace Lorlenia.Tng.Customizations
                 // Remove any existing Validation to check when the parent is changes
                 CriteriaGroup cg = new CriteriaGroup("Validation.Parameters");
                 cg.Add(new ComparisonCriterion("ValidationParameter.Name", "triggers"));
-                // Matched by prefix because the stored triggers string starts with the element
-                // followed by the parent step. Only the first match is deleted.
-                cg.Add(new LikeCriterion("ValidationParameter.Value", element + "%"));
+                // Matched by prefix because the stored triggers string starts with the element, a
+                // comma and the parent step; the comma keeps a longer element name from matching.
+                cg.Add(new LikeCriterion("ValidationParameter.Value", element + ",%"));
                 UniqueKey uid = BusinessRulesHelper.FindBusinessRule(Map, "Validation", Resources.Validation_CheckElementIsNotEmptyIfElementIsSet, entity, cg);
 
                 if (!Object.Equals(uid, null))
@@ -1972,7 +1973,6 @@ namespace Lorlenia.Tng.Customizations
                     if (action != "ModifyUI")
                     {
                         PropertyGridDefinition.AddCell(Map, definitionName, PropertyGridCellInsert.Replace, element, xml, IsCustom(definitionName));
-                        PropertyGridDefinition.DeleteCell(Map, definitionName, null, element, IsCustom(definitionName));
                     }
                 }
                 else

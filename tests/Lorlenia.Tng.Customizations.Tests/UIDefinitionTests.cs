@@ -25,12 +25,20 @@ namespace Lorlenia.Tng.Customizations.Tests
             return run.Parameter("Restriction", R(restriction), "notifications");
         }
 
+        /// <summary>
+        /// Every restriction of the resources, each with an empty notifications parameter.
+        /// </summary>
+        private static string Restrictions()
+        {
+            return string.Concat(Names("Restriction_").Select((name, i) => string.Format(
+                "<Restriction Guid=\"{0}\" Active=\"true\" /><RestrictionParameter Guid=\"{1}\" Name=\"notifications\" Type=\"string\" Value=\"\" Restriction=\"{0}\" />", R(name), G(1000 + i))));
+        }
+
         [Fact]
         public void ConfigureElementsAddsASegmentationAndConfiguresAnElement()
         {
             string grid = "<PropertyGrid><Section Name=\"Definition\" Title=\"Definition\"><Cell Element=\"Audit.Name\" /></Section><Section Name=\"Execution\" Title=\"Execution\" /></PropertyGrid>";
-            string records = string.Concat(Names("Restriction_").Select((name, i) => string.Format(
-                "<Restriction Guid=\"{0}\" Active=\"true\" /><RestrictionParameter Guid=\"{1}\" Name=\"notifications\" Type=\"string\" Value=\"\" Restriction=\"{0}\" />", R(name), G(1000 + i))));
+            string records = Restrictions();
             string permissions = R("Behavior_ApplyPermissionSetting_PermissionSetting");
             records += "<Behavior Guid=\"" + permissions + "\" /><BehaviorParameter Guid=\"" + G(1) + "\" Name=\"dynamic\" Type=\"string\" Value=\"Client\" Behavior=\"" + permissions + "\" />" +
                 Setting(G(2), "Copy.Audit.Definition", "") + Setting(G(3), "Copy.Audit.Execution", "") +
@@ -82,6 +90,12 @@ namespace Lorlenia.Tng.Customizations.Tests
             Assert.Equal("", moved.Setting("Copy.Audit.Definition"));
             Assert.Equal("Audit.Region", moved.Setting("Copy.Audit.Execution"));
             Assert.DoesNotContain(moved.Data.Elements("Validation"), v => (string)v.Attribute("LinkType") == "Audit.Region");
+            Assert.Equal(new[] { "Definition", "Audit.Name", "Audit.Region", "Execution" }, Items(moved, "Audit.Properties"));
+
+            Run movedAgain = moved.Again("ConfigureElements", "Config.xml", "<Elements>\n<Audit.Region>\n<Parameter Name=\"Action\">Modify</Parameter>\n" +
+                "<Parameter Name=\"Section\">Management</Parameter>\n</Audit.Region>\n</Elements>");
+            Assert.Equal("", Notifications(movedAgain, "Restriction_AlwaysPreventEdit_AuditExecution"));
+            Assert.Equal("Audit.Region", Notifications(movedAgain, "Restriction_AlwaysPreventEdit_AuditManagement"));
 
             Run hidden = moved.Again("ConfigureElements", "Config.xml", "<Elements>\n<Audit.Region>\n<Parameter Name=\"Action\">ModifyUI</Parameter>\n" +
                 "<Parameter Name=\"Appearance\">Hidden</Parameter>\n</Audit.Region>\n</Elements>");
@@ -90,6 +104,20 @@ namespace Lorlenia.Tng.Customizations.Tests
             {
                 Assert.Empty(Items(hidden, definition));
             }
+        }
+
+        [Fact]
+        public void ConfigureElementsRemovesOnlyTheModifiedElementsConditionalRule()
+        {
+            string records = Restrictions() + string.Concat(new[] { "Region.Properties", "DataGridCellDefaults.Region", "ColumnDefaults_Region", "FilterDefaults.Region", "ChartSegmentations.Region", "HierarchyMatrixSegmentations.Region" }
+                .Select((name, i) => UIDefinition(G(20 + i), name, "Standard", "<Items />"))) +
+                Rec("Validation", G(30), "Type=\"" + R("Validation_CheckElementIsNotEmptyIfElementIsSet") + "\" EntityType=\"Region\"") +
+                Rec("ValidationParameter", G(31), "Name=\"triggers\" Type=\"string\" Value=\"Region.Name_fr, Region.Active\" Validation=\"" + G(30) + "\"");
+
+            Run run = Run("ConfigureElements", records, "Config.xml", "<Elements>\n<Region.Name>\n<Parameter Name=\"Action\">Modify</Parameter>\n</Region.Name>\n</Elements>");
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.NotNull(run.Record(G(30)));
         }
 
         [Fact]
