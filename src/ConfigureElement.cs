@@ -1973,6 +1973,7 @@ namespace Lorlenia.Tng.Customizations
                     if (action != "ModifyUI")
                     {
                         PropertyGridDefinition.AddCell(Map, definitionName, PropertyGridCellInsert.Replace, element, xml, IsCustom(definitionName));
+                        PropertyGridDefinition.DeleteCell(Map, definitionName, null, element, IsCustom(definitionName));
                     }
                 }
                 else

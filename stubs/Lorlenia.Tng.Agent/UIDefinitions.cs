@@ -150,8 +150,8 @@ namespace Lorlenia.Tng.Agent
         }
 
         /// <summary>
-        /// Places a cell relative to the cell or section named relativeTo; Replace puts it in the
-        /// place of that cell.
+        /// Places a cell relative to the cell or section named relativeTo; Replace places it after
+        /// that cell, to take its place once the cell is deleted.
         /// </summary>
         public static void AddCell(IEntityMap map, string definitionName, PropertyGridCellInsert insert, string relativeTo, string cellXml, bool updateDefaultXml)
         {
@@ -215,13 +215,9 @@ namespace Lorlenia.Tng.Agent
             {
                 anchor.AddBeforeSelf(cell);
             }
-            else if (anchor != null && insert == PropertyGridCellInsert.After)
+            else if (anchor != null && (insert == PropertyGridCellInsert.After || insert == PropertyGridCellInsert.Replace))
             {
                 anchor.AddAfterSelf(cell);
-            }
-            else if (anchor != null && insert == PropertyGridCellInsert.Replace)
-            {
-                anchor.ReplaceWith(cell);
             }
             else if (insert == PropertyGridCellInsert.Last)
             {
