@@ -68,9 +68,9 @@ namespace Lorlenia.Tng.Customizations
 			EntityModel r = BusinessRulesHelper.AddBehavior(guid, type, "TriggerSet", true, TypeStore.GetEntityType(entity));
 			// The trigger property doubles as the percent source, so "triggers" and "percent"
 			// carry the same path.
-			BusinessRulesHelper.AddParameter(r, "triggers", "string", trigger.ToString());
-			BusinessRulesHelper.AddParameter(r, "percent", "string", trigger.ToString());
-			BusinessRulesHelper.AddParameter(r, "likelihood", "string", likelihood.ToString());
+			BusinessRulesHelper.AddParameter(r, "triggers", "string", trigger);
+			BusinessRulesHelper.AddParameter(r, "percent", "string", trigger);
+			BusinessRulesHelper.AddParameter(r, "likelihood", "string", likelihood);
 			return r;
 		}
 		#endregion
@@ -111,9 +111,9 @@ namespace Lorlenia.Tng.Customizations
 			// Either the percent or the cost changing fires the rule, because both paths are
 			// joined into one triggers value.
 			BusinessRulesHelper.AddParameter(r, "triggers", "string", TypeStore.JoinMids(percent, value));
-			BusinessRulesHelper.AddParameter(r, "percent", "string", percent.ToString());
-			BusinessRulesHelper.AddParameter(r, "value", "string", value.ToString());
-			BusinessRulesHelper.AddParameter(r, "allowance", "string", allowance.ToString());
+			BusinessRulesHelper.AddParameter(r, "percent", "string", percent);
+			BusinessRulesHelper.AddParameter(r, "value", "string", value);
+			BusinessRulesHelper.AddParameter(r, "allowance", "string", allowance);
 			return r;
 		}
 		#endregion

@@ -47,8 +47,7 @@ namespace Lorlenia.Tng.Customizations
 		/// </summary>
 		private EntityModel AddValidationInstance52(Guid guid, EntityModel type, string property)
 		{
-			EntityModel result = BusinessRulesHelper.AddValidation(guid, type, "PropertySet", true, TypeStore.GetPropertyType(property));
-			return result;
+			return BusinessRulesHelper.AddValidation(guid, type, "PropertySet", true, TypeStore.GetPropertyType(property));
 		}
 	}
 }

@@ -127,7 +127,7 @@ namespace Lorlenia.Tng.Customizations
 
             type = Map.GetEntity(new UniqueKey(Resources.Behavior_SetPropertyToDefault, "BehaviorType"));
             // Active defaults to true on new records.
-            AddBehaviorInstance1(type, TypeStore.Join(mid, "Active"), "boolean", (Boolean)true);
+            AddBehaviorInstance1(type, TypeStore.Join(mid, "Active"), "boolean", true);
 
             // Adds this entity to the "dynamic" parameter of an existing permission-setting
             // behavior, instead of creating a new behavior.

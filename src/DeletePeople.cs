@@ -59,8 +59,7 @@ namespace Lorlenia.Tng.Customizations
 					// people
 					if (r.Name == PERSON_TAG)
 					{
-						string n = r.GetAttribute(NAME_TAG);
-						People.Add(n);
+						People.Add(r.GetAttribute(NAME_TAG));
 					}
 				}
 			}

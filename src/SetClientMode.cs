@@ -26,7 +26,7 @@ namespace Lorlenia.Tng.Customizations
             // is used.
             if (this.Mode == "Single" && !this.Guid.HasValue)
             {
-                this.Guid = new Guid?(this.GetClientGuid());
+                this.Guid = this.GetClientGuid();
             }
 
             this.UpdateSystemSetting("Client.Mode", this.Mode);
