@@ -102,42 +102,42 @@ namespace Lorlenia.Tng.Customizations
             }
         }
 
-        private EntityState UpdateEntity(EntityState state1)
+        private EntityState UpdateEntity(EntityState origin)
         {
             // A new state with only the same Uid collects just the changed properties, so a save
             // sends only those.
-            EntityState state2 = new EntityState(state1.Uid);
+            EntityState target = new EntityState(origin.Uid);
 
-            foreach (string property in Properties[state1.Mid])
+            foreach (string property in Properties[origin.Mid])
             {
                 foreach (KeyValuePair<string, string> pair in Entries)
                 {
-                    UpdateEntity(state1, state2, property, pair.Key, pair.Value);
+                    UpdateEntity(origin, target, property, pair.Key, pair.Value);
                 }
             }
 
-            return state2;
+            return target;
         }
 
-        private void UpdateEntity(EntityState state1, EntityState state2, string property, string gb, string us)
+        private void UpdateEntity(EntityState origin, EntityState target, string property, string gb, string us)
         {
-            string o1 = state1.Properties[property].Value.Get<string>();
+            string originText = origin.Properties[property].Value.Get<string>();
             // Replacements are chained: after the first change the next one works on the updated
             // text rather than the original.
-            string o2 = state2.Properties.Contains(property)
-                ? state2.Properties[property].Value.Get<string>()
-                : o1;
+            string currentText = target.Properties.Contains(property)
+                ? target.Properties[property].Value.Get<string>()
+                : originText;
 
             // The gb key is used as a regular expression pattern, so characters with regex meaning
             // in it are not taken literally.
-            string n = Regex.Replace(o2,
+            string newText = Regex.Replace(currentText,
                 gb,
                 us);
 
-            if (o2 != n)
+            if (currentText != newText)
             {
-                state2.Properties[property].Value.Set(n);
-                state2.Uid.ChangeCue = UidChangeCue.Update;
+                target.Properties[property].Value.Set(newText);
+                target.Uid.ChangeCue = UidChangeCue.Update;
             }
         }
 

@@ -32,9 +32,9 @@ namespace Lorlenia.Tng.Customizations
                 // flag changes.
                 if (!String.IsNullOrEmpty(alias))
                 {
-                    UniqueKey alid = workflow.Links["Workflow.Alias"].Value;
+                    UniqueKey aliasUid = workflow.Links["Workflow.Alias"].Value;
                     // Passing an empty plural clears any plural alias text as well.
-                    LanguageHelper.UpdateAlias(this.Map, alid, alias, String.Empty);
+                    LanguageHelper.UpdateAlias(this.Map, aliasUid, alias, String.Empty);
                 }
             }
         }

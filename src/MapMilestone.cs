@@ -18,17 +18,17 @@ namespace Lorlenia.Tng.Customizations
         protected override void Invoke()
         {
             string lname = this.GetParameter<string>("Name");
-            LinkType id = TypeStore.GetLinkType(lname);
+            LinkType link = TypeStore.GetLinkType(lname);
             // The inverse link is used as the path from AuditMilestone back to the audit for the
             // new UpdateLog behavior.
-            LinkType id2 = id.Inverse;
+            LinkType inverse = link.Inverse;
             string mname = this.GetParameter<string>("Milestone");
             UniqueKey uid = this.GetMilestone(mname);
             // Order matters: the milestone mapping and behavior come first, then the UI cells,
             // then existing audits are linked.
-            this.UpdateBusinessRules(id, id2, uid);
+            this.UpdateBusinessRules(link, inverse, uid);
             this.UpdateUIDefinitions(lname);
-            this.UpdateAudits(id, uid);
+            this.UpdateAudits(link, uid);
         }
 
         /// <summary>
@@ -51,15 +51,15 @@ namespace Lorlenia.Tng.Customizations
                 throw new TngException(String.Format("MapMilestone procedure could not execute query to fetch milestone {0}", name), result.Errors);
         }
 
-        private void UpdateBusinessRules(LinkType link1, LinkType link2, UniqueKey milestoneUid)
+        private void UpdateBusinessRules(LinkType link, LinkType inverse, UniqueKey milestoneUid)
         {
             EntityModel milestone = this.Map.GetEntity(milestoneUid);
-            milestone.Links["Milestone.Mapping"].Value = link1.GetUid();
+            milestone.Links["Milestone.Mapping"].Value = link.GetUid();
 
             EntityModel btype = this.Map.GetEntity(new UniqueKey(Properties.Resources.Behavior_UpdateLog, "BehaviorType"));
             // A new behavior with a fresh key is added on every run, so mapping the same milestone
             // twice adds duplicate behaviors.
-            this.AddBehavior63(Guid.NewGuid(), btype, "AuditMilestone", link2.Mid, "AuditMilestone.PlannedDate, AuditMilestone.ActualDate");
+            this.AddBehavior63(Guid.NewGuid(), btype, "AuditMilestone", inverse.Mid, "AuditMilestone.PlannedDate, AuditMilestone.ActualDate");
         }
 
         private EntityModel AddBehavior63(Guid guid, EntityModel type, string entity, string path, string elements)
@@ -82,7 +82,7 @@ namespace Lorlenia.Tng.Customizations
             DataGridCellDefaults.AddLinkedPath(this.Map, "DataGridCellDefaults.Audit", link, false);
         }
 
-        private void UpdateAudits(LinkType link1, UniqueKey milestoneUid)
+        private void UpdateAudits(LinkType link, UniqueKey milestoneUid)
         {
             Query query = new Query("AuditMilestone");
             query.Properties.Add(new QueryPropertyGroup("AuditMilestone.Audit", "audit", true));
@@ -96,7 +96,7 @@ namespace Lorlenia.Tng.Customizations
                 foreach (ResultRow row in result)
                 {
                     EntityModel audit = this.Map.GetEntity(row.Uids["audit"]);
-                    audit.Links[link1.Mid].Value = row.Uid;
+                    audit.Links[link.Mid].Value = row.Uid;
                 }
             }
             else
